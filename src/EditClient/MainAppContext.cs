@@ -369,7 +369,7 @@ namespace EditClient
 				sLog.Debug("Current UI culture is " + Thread.CurrentThread.CurrentUICulture);
 
 
-				IBM.ECM.EditClient.HttpServer.SslTcpServer.startService();
+				IBM.ECM.EditClient.HttpServer.ICNEditHttpService.startService();
 
 
 				if (Properties.Settings.Default.ValidateSSLCertificate)

@@ -123,7 +123,6 @@ namespace IBM.ECM.EditClient.HttpServer
                         Thread thread = new Thread(action.processAction); 
                         thread.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
                         thread.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
-                        MessageBox.Show(Thread.CurrentThread.CurrentUICulture.ToString());
                         thread.IsBackground = true;
                         thread.Start();
                         sLog.Debug("handlePOSTRequest - started action thread");
