@@ -70,57 +70,66 @@ namespace IBM.ECM.EditClient.Utils
                 iBytesRead = 32;     // the first 32 byte was iv(16) and salt(16), iBytesRead had read them
                 long unencryptedSize = -1;
                 var hashAlgorithm = SHA256.Create();
-                using (var cs = new CryptoStream(fsIn, sma.CreateDecryptor(), CryptoStreamMode.Read))
+                try
                 {
-                    using (var hashStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write))
+                    using (var cs = new CryptoStream(fsIn, sma.CreateDecryptor(), CryptoStreamMode.Read))
                     {
-                        BinaryReader br = new BinaryReader(cs);
-                        unencryptedSize = br.ReadInt64();
-                        UInt64 tag = br.ReadUInt64();
-                        if (CHECK_TAG != tag)
+                        using (var hashStream = new CryptoStream(Stream.Null, hashAlgorithm, CryptoStreamMode.Write))
                         {
-                            throw new CertificateEncryptException("The file is damaged");
-                        }
-                        // E.g. 300000 bytes gives 2 full 131072-byte chunks and a last chunk of
-                        // 37856.
-                        long numberOfChunks = unencryptedSize / BUFFER_SIZE;
-                        long lastChunkSize = unencryptedSize % BUFFER_SIZE;
-                        for (long i = 0; i < numberOfChunks; ++i)
-                        {
-                            // A CryptoStream read may return fewer bytes than asked; the final
-                            // size check below catches a short count.
-                            iRead = cs.Read(bBuffer, 0, bBuffer.Length);
-                            fsOut.Write(bBuffer, 0, iRead);
-                            hashStream.Write(bBuffer, 0, iRead);
-                            iBytesRead += iRead;
-                            iBytesWrite += iRead;
-                        }
-                        if (lastChunkSize > 0)
-                        {
-                            iRead = cs.Read(bBuffer, 0, (int)lastChunkSize);
-                            fsOut.Write(bBuffer, 0, iRead);
-                            hashStream.Write(bBuffer, 0, iRead);
-                            iBytesRead += iRead;
-                            iBytesWrite += iRead;
-                        }
-                        // Closing the hash stream finalizes the hash so hashAlgorithm.Hash is
-                        // available.
-                        hashStream.Flush();
-                        hashStream.Close();
+                            BinaryReader br = new BinaryReader(cs);
+                            unencryptedSize = br.ReadInt64();
+                            UInt64 tag = br.ReadUInt64();
+                            if (CHECK_TAG != tag)
+                            {
+                                throw new CertificateEncryptException("The file is damaged");
+                            }
+                            // E.g. 300000 bytes gives 2 full 131072-byte chunks and a last chunk of
+                            // 37856.
+                            long numberOfChunks = unencryptedSize / BUFFER_SIZE;
+                            long lastChunkSize = unencryptedSize % BUFFER_SIZE;
+                            for (long i = 0; i < numberOfChunks; ++i)
+                            {
+                                // A CryptoStream read may return fewer bytes than asked; the final
+                                // size check below catches a short count.
+                                iRead = cs.Read(bBuffer, 0, bBuffer.Length);
+                                fsOut.Write(bBuffer, 0, iRead);
+                                hashStream.Write(bBuffer, 0, iRead);
+                                iBytesRead += iRead;
+                                iBytesWrite += iRead;
+                            }
+                            if (lastChunkSize > 0)
+                            {
+                                iRead = cs.Read(bBuffer, 0, (int)lastChunkSize);
+                                fsOut.Write(bBuffer, 0, iRead);
+                                hashStream.Write(bBuffer, 0, iRead);
+                                iBytesRead += iRead;
+                                iBytesWrite += iRead;
+                            }
+                            // Closing the hash stream finalizes the hash so hashAlgorithm.Hash is
+                            // available.
+                            hashStream.Flush();
+                            hashStream.Close();
 
-                        fsOut.Flush();
-                        fsOut.Close();
-                        byte[] computedHash = hashAlgorithm.Hash;
-                        byte[] hashPrefix = new byte[hashAlgorithm.HashSize / 8];
-                        // The stored hash follows the data inside the encrypted stream and must
-                        // match the hash of the written bytes.
-                        iRead = cs.Read(hashPrefix, 0, hashPrefix.Length);
-                        if (hashPrefix.Length != iRead || !CheckByteArrays(hashPrefix, computedHash))
-                        {
-                            throw new CertificateEncryptException("The file is damaged");
+                            fsOut.Flush();
+                            fsOut.Close();
+                            byte[] computedHash = hashAlgorithm.Hash;
+                            byte[] hashPrefix = new byte[hashAlgorithm.HashSize / 8];
+                            // The stored hash follows the data inside the encrypted stream and must
+                            // match the hash of the written bytes.
+                            iRead = cs.Read(hashPrefix, 0, hashPrefix.Length);
+                            if (hashPrefix.Length != iRead || !CheckByteArrays(hashPrefix, computedHash))
+                            {
+                                throw new CertificateEncryptException("The file is damaged");
+                            }
                         }
+
                     }
-
+                }
+                catch (CryptographicException)
+                {
+                    // A wrong key surfaces as a padding error when the stream is closed, which would
+                    // otherwise replace the tag or hash check above.
+                    throw new CertificateEncryptException("The file is damaged");
                 }
                 // The output file is already written when either check throws.
                 if (iBytesWrite != unencryptedSize)
