@@ -33,7 +33,6 @@ namespace EditClient.Tests
         {
             string home = Path.Combine(Path.GetTempPath(), "editclient-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "registry"));
             new NavigatorServer.Server(NavigatorPort, Seed).Start();
             HashSet<int> taken = new HashSet<int>(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Select(p => p.Port));
             ServicePort = Enumerable.Range(ICNEditHttpService.DEFAULT_PORT, 3).First(p => !taken.Contains(p));
