@@ -124,11 +124,7 @@ namespace IBM.ECM.EditClient.Utils
             }
             else
             {
-                DesktopINFO desktopInfo = new DesktopINFO();
-                desktopInfo.NavigatorURL = navigatorURL;
-                desktopInfo.DesktopId = desktopId;
-                desktopInfo.UserName = userId.ToLower();
-                CredentialsUtil.GetCredentials(desktopInfo);
+                DesktopINFO desktopInfo = SavedDesktopInfo(navigatorURL, desktopId, userId);
                 if (string.IsNullOrEmpty(desktopInfo.Password))
                 {
                     Dictionary<string, bool> paramDic = new Dictionary<string, bool> { { "cancelled", true } };
@@ -205,6 +201,19 @@ namespace IBM.ECM.EditClient.Utils
             thread.Join();
         }
 
+        /// <summary>
+        /// The desktop with the user's saved credentials; no password when none is saved.
+        /// </summary>
+        private static DesktopINFO SavedDesktopInfo(string navigatorURL, string desktopId, string userId)
+        {
+            DesktopINFO desktopInfo = new DesktopINFO();
+            desktopInfo.NavigatorURL = navigatorURL;
+            desktopInfo.DesktopId = desktopId;
+            desktopInfo.UserName = userId.ToLower();
+            CredentialsUtil.GetCredentials(desktopInfo);
+            return desktopInfo;
+        }
+
         private static Desktop Logon(DesktopINFO desktopInfo)
         {
             try
@@ -227,11 +236,7 @@ namespace IBM.ECM.EditClient.Utils
         /// </summary>
         private static Item LogonItem(DocumentINFO docInfo)
         {
-            DesktopINFO desktopInfo = new DesktopINFO();
-            desktopInfo.NavigatorURL = docInfo.NavigatorURL;
-            desktopInfo.DesktopId = docInfo.DesktopID;
-            desktopInfo.UserName = docInfo.userID.ToLower();
-            CredentialsUtil.GetCredentials(desktopInfo);
+            DesktopINFO desktopInfo = SavedDesktopInfo(docInfo.NavigatorURL, docInfo.DesktopID, docInfo.userID);
             Item item = new Item(docInfo.ClassName, docInfo.DocId, Logon(desktopInfo).GetRepository(docInfo.RepositoryID));
             item.VsId = docInfo.DocVsId;
             return item;
