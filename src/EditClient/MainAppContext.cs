@@ -246,6 +246,7 @@ namespace EditClient
 			if (ICNEditAction.isDownloadingCount() <= 0 && !ICNEditUtils.isUploading())
 			{
 				sLog.Debug("No document is downloading or uploading, ok to exit.");
+				mExitTimer.Enabled = false;
 				exitDirectly();
 			}
 		}

@@ -42,6 +42,7 @@ namespace EditClient.Tests
         {
             byte[] data = Encoding.UTF8.GetBytes(new string('c', 300000));
             string encrypted = Encrypt(data, "secret"), output = Path.GetTempFileName();
+            File.WriteAllBytes(output, new byte[400000]);
 
             CertificateUtil.DecryptFile(encrypted, output, "secret");
             Assert.Equal(data, File.ReadAllBytes(output));

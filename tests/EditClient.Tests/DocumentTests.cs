@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -76,6 +77,7 @@ namespace EditClient.Tests
         [Fact]
         public void CredentialsDialogEnablesOkWithAPasswordAndGoesOn()
         {
+            DesktopXML.Instance().AddDesktopInfotoList(new DesktopINFO { NavigatorURL = Url, DesktopId = "default", UserName = "bob", UseSSO = true });
             TestEnvironment.Request(Url, "bob", "P8OS", "locked-1.0", "edit");
 
             ICNDesktopCredential dialog = null;
@@ -93,8 +95,23 @@ namespace EditClient.Tests
 
             Assert.False(enabledBefore);
             Assert.True(enabledAfter);
+            Assert.False(DesktopXML.Instance().DesktopINFOList.Single(d => d.UserName == "bob").UseSSO);
             DocumentINFO entry = TestEnvironment.WaitForEntry(e => e.DocVsId == "locked");
             Assert.Equal("Held by another user\n", File.ReadAllText(ICNEditUtils.DocPath(entry)));
+        }
+
+        [Fact]
+        public void DownloadProgressIsDrawnToTheBarsWidthWhenOnlyPartIsRepainted()
+        {
+            using (NewProgressBar bar = new NewProgressBar { Width = 200, Height = 20, Maximum = 100, Value = 50 })
+            using (Bitmap bitmap = new Bitmap(200, 20))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                typeof(NewProgressBar).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(bar, new object[] { new PaintEventArgs(graphics, new Rectangle(100, 0, 100, 20)) });
+                Assert.Equal(Color.FromArgb(0, 255, 255).ToArgb(), bitmap.GetPixel(90, 10).ToArgb());
+                Assert.NotEqual(Color.FromArgb(0, 255, 255).ToArgb(), bitmap.GetPixel(105, 10).ToArgb());
+            }
         }
 
         [Fact]

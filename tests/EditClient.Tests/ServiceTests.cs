@@ -30,12 +30,14 @@ namespace EditClient.Tests
         }
 
         [Fact]
-        public void SetIntervalSavesTheIntervalForTheReferersUrl()
+        public void SetIntervalSavesTheIntervalForTheReferersUrlFromLocalhostOnly()
         {
             TestEnvironment.Send("GET", "/setInterval?editFilesCleanupInterval=7", "localhost", "http://portal.test/navigator/?desktop=default", null);
+            TestEnvironment.Send("GET", "/setInterval?editFilesCleanupInterval=8", "portal.test", "http://other.test/navigator/", null);
 
             XElement saved = Saved("CleanupIntervalINFOList", "http://portal.test/navigator/");
             Assert.Equal("7", saved.Elements().Single(e => e.Name.LocalName == "Interval").Value);
+            Assert.Null(Saved("CleanupIntervalINFOList", "http://other.test/navigator/"));
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace EditClient.SSO
             ShowDialog();
 
             SSOReturnResultHelper result = new SSOReturnResultHelper();
-            result.desktop = desktop;
+            result.desktop = SSOLoginCanceled ? null : desktop;
             result.isLoginCanceled = SSOLoginCanceled;
             return result;
         }
@@ -183,7 +183,8 @@ namespace EditClient.SSO
             catch (Exception ex)
             {
                 // An error still ends the dialog as a completed, not canceled, login; the caller
-                // must check the returned desktop.
+                // must check the returned desktop, which is null here.
+                desktop = null;
                 SSOLoginCanceled = false;
                 isLoginComplete = true;
                 Close();
@@ -197,10 +198,7 @@ namespace EditClient.SSO
             if(e.CurrentProgress>0 && e.MaximumProgress>0)
             {
                 progressBar1.Maximum = Convert.ToInt32(e.MaximumProgress);
-                // Step is set to the current progress, so each event adds it to Value rather than
-                // setting it.
-                progressBar1.Step = Convert.ToInt32(e.CurrentProgress);
-                progressBar1.PerformStep();
+                progressBar1.Value = Math.Min(Convert.ToInt32(e.CurrentProgress), progressBar1.Maximum);
             }
             else if (webBrowser.ReadyState == WebBrowserReadyState.Complete)
             {

@@ -64,6 +64,7 @@ namespace IBM.ECM.EditClient.Core
             if (!aboutDlg.Visible)
             {
                 aboutDlg.ShowDialog();
+                aboutDlg.Dispose();
             }
             else
             {

@@ -54,11 +54,15 @@ namespace IBM.ECM.EditClient.Core
                 return false;
             });
 
-            // When a match exists the list is left as it is; only the credentials saved below
-            // change.
+            // When a match exists only its SSO flag is set from this entry; the password reaches
+            // storage through the credentials saved below.
             if(desktopInfo == null)
             {
                 xml.AddDesktopInfotoList(desktopConfig);
+            }
+            else
+            {
+                desktopInfo.UseSSO = desktopConfig.UseSSO;
             }
 
             CredentialsUtil.SaveCredentials(desktopConfig);

@@ -45,7 +45,7 @@ namespace IBM.ECM.EditClient.Core
 
         public static void minusDownloadingCount()
         {
-            mIsDownloadingCount--;
+            Interlocked.Decrement(ref mIsDownloadingCount);
         }
         /// <summary>
         /// Only the repository lookup, version choice, checkout and executable check run under the
@@ -231,7 +231,7 @@ namespace IBM.ECM.EditClient.Core
 
 
             // Raised before the download and lowered again on both outcomes below.
-            mIsDownloadingCount++;
+            Interlocked.Increment(ref mIsDownloadingCount);
             string FileFullPath = getDocumentContent_CurrentVersion(doc, mode, hasReservationContent);
             if (FileFullPath != null)
             {
@@ -301,7 +301,7 @@ namespace IBM.ECM.EditClient.Core
                                 docInfo.DocId, docInfo.DocVsId, docInfo.DocName, docInfo.DocOriginalFileName, docInfo.mimeType, new System.IO.FileInfo(ICNEditUtils.DocPath(docInfo)).Length, docInfo.DocFolder, docInfo.needMinor);
                 // Lowered before handleEdit, because handleEdit can block for as long as the
                 // document stays open.
-                mIsDownloadingCount--;
+                Interlocked.Decrement(ref mIsDownloadingCount);
                 // With APITesting set, nothing is opened and the message form is closed directly.
                 if (!APITesting)
                     handleEdit(docInfo);
@@ -313,7 +313,7 @@ namespace IBM.ECM.EditClient.Core
             }
             else
             {
-                mIsDownloadingCount--;
+                Interlocked.Decrement(ref mIsDownloadingCount);
             }
             sLog.Debug("processAction - exit");
         }
@@ -361,7 +361,9 @@ namespace IBM.ECM.EditClient.Core
             // launch the doc directly using DocInfo.  
             DocumentINFO docInfo = ICNEditUtils.FindExistingDoc(doc);
             // A tracked copy is reused instead of being downloaded again. Only its processTime is
-            // refreshed and saved, and handleEdit blocks here until that copy is closed.
+            // refreshed and saved, and handleEdit blocks here until that copy is closed. The count
+            // is lowered while it blocks and raised again after, since the caller lowers it for
+            // the null returned here.
             if (docInfo != null)
             {
                 docInfo.processTime = DateTime.Now;
@@ -371,12 +373,13 @@ namespace IBM.ECM.EditClient.Core
                 msgDownLoadDOC.CloseMsgForm();
                 minusDownloadingCount();
                 handleEdit(docInfo);
+                Interlocked.Increment(ref mIsDownloadingCount);
             }
             else
             {
                 try
                 {
-                    mIsDownloadingCount++;
+                    Interlocked.Increment(ref mIsDownloadingCount);
 
                     // Create a unique directory for this card.
                     string folderPath = ICNEditUtils.RandomFolderPath();
@@ -505,13 +508,13 @@ namespace IBM.ECM.EditClient.Core
                     // The target folder is new, so no other file can already have this name.
                     File.Move(docFullPath, DocFullPath);
 
-                    mIsDownloadingCount--;
+                    Interlocked.Decrement(ref mIsDownloadingCount);
                 }
                 catch (Exception ex)
                 {
                     sLog.Error("getDocumentContent_CurrentVersion - ");
                     sLog.Error(ex.StackTrace);
-                    mIsDownloadingCount--;
+                    Interlocked.Decrement(ref mIsDownloadingCount);
                     msgDownLoadDOC.showErrorText(String.Format(global::EditClient.Properties.Resources.Error_Download_Document, doc.Name), 5000);
                 }
             }

@@ -25,9 +25,6 @@ namespace IBM.ECM.EditClient.HttpServer
 
         private static readonly ILog sLog = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private ICNEditAction action = null;
-        private ICNLogonAction logonAction = null;
-
         // HTTP Server Thread
         static Thread httpServerThread;
 
@@ -38,25 +35,25 @@ namespace IBM.ECM.EditClient.HttpServer
         {
             sLog.DebugFormat("request: {0}", p.http_url);
             string host = p.httpHeaders["Host"].ToString();
-            try
-            {
-                string cleanupInt = p.http_url.Split(new String[] { INTERVAL }, StringSplitOptions.None)[1];
-
-                // set on a per repo basis - need to get the repo from the referer header
-                string repoUrl = p.httpHeaders["Referer"].ToString();
-                if (repoUrl.IndexOf("?") > 0)
-                {
-                    repoUrl = repoUrl.Substring(0, repoUrl.IndexOf("?"));
-                }
-                DesktopXML desktopXML = DesktopXML.Instance();
-                desktopXML.UpdateCleanupIntervalConfig(repoUrl, cleanupInt);
-            }
-            catch (Exception e)
-            {
-                sLog.Warn("Failed to set interval value for desktop. " + e.Message);
-            }
             if ((host.ToLower()).StartsWith("localhost") || host.StartsWith("127.0.0.1") || host.StartsWith("::1"))
             {
+                try
+                {
+                    string cleanupInt = p.http_url.Split(new String[] { INTERVAL }, StringSplitOptions.None)[1];
+
+                    // set on a per repo basis - need to get the repo from the referer header
+                    string repoUrl = p.httpHeaders["Referer"].ToString();
+                    if (repoUrl.IndexOf("?") > 0)
+                    {
+                        repoUrl = repoUrl.Substring(0, repoUrl.IndexOf("?"));
+                    }
+                    DesktopXML desktopXML = DesktopXML.Instance();
+                    desktopXML.UpdateCleanupIntervalConfig(repoUrl, cleanupInt);
+                }
+                catch (Exception e)
+                {
+                    sLog.Warn("Failed to set interval value for desktop. " + e.Message);
+                }
                 p.writeSuccess();
                 p.outputStream.WriteLine("Edit is available now!");
             }
@@ -92,33 +89,33 @@ namespace IBM.ECM.EditClient.HttpServer
                     }
                     if("icnLogon".Equals(forAction)) { 
                         sLog.Debug("handlePOSTRequest - action is icnLogon");
-                        this.logonAction = new ICNLogonAction();
-                        this.logonAction.navigatorURL = (string)dictionary["navigatorURL"];
-                        sLog.Debug("handlePOSTRequest - navigatorURL=" + this.logonAction.navigatorURL);
-                        this.logonAction.desktopId = (string)dictionary["desktopId"];
-                        sLog.Debug("handlePOSTRequest - desktopId=" + this.logonAction.desktopId);
-                        this.logonAction.userId = (string)dictionary["userId"];
-                        sLog.Debug("handlePOSTRequest - userId=" + this.logonAction.userId);
-                        this.logonAction.password = (string)dictionary["password"];
+                        ICNLogonAction logonAction = new ICNLogonAction();
+                        logonAction.navigatorURL = (string)dictionary["navigatorURL"];
+                        sLog.Debug("handlePOSTRequest - navigatorURL=" + logonAction.navigatorURL);
+                        logonAction.desktopId = (string)dictionary["desktopId"];
+                        sLog.Debug("handlePOSTRequest - desktopId=" + logonAction.desktopId);
+                        logonAction.userId = (string)dictionary["userId"];
+                        sLog.Debug("handlePOSTRequest - userId=" + logonAction.userId);
+                        logonAction.password = (string)dictionary["password"];
                         sLog.Debug("handlePOSTRequest - password retrieved.");
                         logonAction.processAction();
                     }
                     else { 
                     
-                        this.action = new ICNEditAction();
+                        ICNEditAction action = new ICNEditAction();
                         sLog.Debug("handlePOSTRequest - starting action thread");
-                        this.action.navigatorURL = (string)dictionary["navigatorURL"];
-                        sLog.Debug("handlePOSTRequest - navigatorURL=" + this.action.navigatorURL);
-                        this.action.desktopId = (string)dictionary["desktopId"];
-                        sLog.Debug("handlePOSTRequest - desktopId=" + this.action.desktopId);
-                        this.action.repositoryId = (string)dictionary["repositoryId"];
-                        sLog.Debug("handlePOSTRequest - repositoryId=" + this.action.repositoryId);
-                        this.action.userId = (string)dictionary["userId"];
-                        sLog.Debug("handlePOSTRequest - userId=" + this.action.userId);
-                        this.action.docId = (string)dictionary["docId"];
-                        sLog.Debug("handlePOSTRequest - docId=" + this.action.docId);
-                        this.action.mode = (string)dictionary["mode"];
-                        sLog.Debug("handlePOSTRequest - mode=" + this.action.mode);
+                        action.navigatorURL = (string)dictionary["navigatorURL"];
+                        sLog.Debug("handlePOSTRequest - navigatorURL=" + action.navigatorURL);
+                        action.desktopId = (string)dictionary["desktopId"];
+                        sLog.Debug("handlePOSTRequest - desktopId=" + action.desktopId);
+                        action.repositoryId = (string)dictionary["repositoryId"];
+                        sLog.Debug("handlePOSTRequest - repositoryId=" + action.repositoryId);
+                        action.userId = (string)dictionary["userId"];
+                        sLog.Debug("handlePOSTRequest - userId=" + action.userId);
+                        action.docId = (string)dictionary["docId"];
+                        sLog.Debug("handlePOSTRequest - docId=" + action.docId);
+                        action.mode = (string)dictionary["mode"];
+                        sLog.Debug("handlePOSTRequest - mode=" + action.mode);
 
                         Thread thread = new Thread(action.processAction); 
                         thread.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;

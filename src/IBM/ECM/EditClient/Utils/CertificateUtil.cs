@@ -51,7 +51,7 @@ namespace IBM.ECM.EditClient.Utils
         {
             // Layout: IV(16), salt(16), then encrypted: size(8), tag(8), data, SHA-256 of the
             // data(32).
-            using (FileStream fsIn = File.OpenRead(inFile), fsOut = File.OpenWrite(outFile))
+            using (FileStream fsIn = File.OpenRead(inFile), fsOut = File.Create(outFile))
             {
                 long fsInLen = fsIn.Length;
                 byte[] bBuffer = new byte[BUFFER_SIZE];

@@ -136,9 +136,7 @@ namespace IBM.ECM.EditClient.XML
                     {
                         editFolder = Path.GetTempPath();
                     }
-                    // The xml parameter is ignored here and the file is always written under the
-                    // fixed name.
-                    var xmlPath = Path.Combine(editFolder, XmlFileName);
+                    var xmlPath = Path.Combine(editFolder, xml);
                     var tempFile = Path.Combine(editFolder, Path.GetRandomFileName());
                     sLog.Debug("WriteXML - XML file is " + xmlPath);
                     sLog.Debug("WriteXML - temp file is " + tempFile);

@@ -117,9 +117,9 @@ namespace IBM.ECM.EditClient.XML
         {
             if (mDesktopINFOList == null)
                 return;
-            // Locking on the list itself guards concurrent add and remove calls; the reference
-            // changes if the setter or LatestDesktopXML assigns a new list.
-            lock (mDesktopINFOList)
+            // The singleton lock is the one WriteXML and LatestDesktopXML hold, so the list does
+            // not change while it is saved or replaced.
+            lock (_SingletonLock)
             {
                 mDesktopINFOList.Remove(desktopInfo);
             }
@@ -130,7 +130,7 @@ namespace IBM.ECM.EditClient.XML
             {
                 mDesktopINFOList = new List<DesktopINFO>();
             }
-            lock (mDesktopINFOList)
+            lock (_SingletonLock)
             {
                 mDesktopINFOList.Add(desktopInfo);
             }
@@ -167,7 +167,7 @@ namespace IBM.ECM.EditClient.XML
         {
             if (mCleanupIntervalINFOList == null)
                 mCleanupIntervalINFOList = new List<CleanupIntervalINFO>();
-            lock (mCleanupIntervalINFOList)
+            lock (_SingletonLock)
             {
                 mCleanupIntervalINFOList.Add(cleanupIntervalInfo);
             }
@@ -187,7 +187,7 @@ namespace IBM.ECM.EditClient.XML
                     {
                         mCEICNUIFolder = Path.GetTempPath();
                     }
-                    String xmlFileName = Path.Combine(mCEICNUIFolder, XmlFileName);
+                    String xmlFileName = Path.Combine(mCEICNUIFolder, xml);
                     // Writing to a random temp name in the same folder first means a failed
                     // serialization leaves the existing settings file untouched.
                     String xmlFileTempName = Path.Combine(mCEICNUIFolder, Path.GetRandomFileName());
@@ -331,17 +331,7 @@ namespace IBM.ECM.EditClient.XML
                 if (!desktop.IsConnected())
                 {
                     sLog.DebugFormat("Desktop {0} is not connected, logon directly. ", desktop.DesktopName);
-                    // The session is cached only after this direct logon fallback; a session
-                    // connected by LoadDesktop alone is not stored.
                     desktop.Logon(desktop.username, desktop.password);
-                    if (mDesktopConnection.ContainsKey(desktopInfo))
-                    {
-                        mDesktopConnection[desktopInfo] = desktop;
-                    }
-                    else
-                    {
-                        mDesktopConnection.Add(desktopInfo, desktop);
-                    }
                 }
             }
             // Checked again after both login attempts so a caller never receives a session that is
@@ -349,6 +339,18 @@ namespace IBM.ECM.EditClient.XML
             if (!desktop.IsConnected())
             {
                 throw new InvalidOperationException("Could not login to desktop: " + desktop.DesktopName);
+            }
+            // The connected session is cached, under the same lock as the lookup above.
+            lock (_SingletonLock)
+            {
+                if (mDesktopConnection.ContainsKey(desktopInfo))
+                {
+                    mDesktopConnection[desktopInfo] = desktop;
+                }
+                else
+                {
+                    mDesktopConnection.Add(desktopInfo, desktop);
+                }
             }
             return desktop;
         }

@@ -251,9 +251,9 @@ namespace IBM.ECM.EditClient.XML
             {
                 return;
             }
-            // This locks on the list object, not on _SingletonLock, so it does not exclude
-            // WriteXML or LatestTrackingXML, which replace or read the list under the other lock.
-            lock (mDocumentINFOList)
+            // The singleton lock is the one WriteXML and LatestTrackingXML hold, so the list does
+            // not change while it is written or replaced.
+            lock (_SingletonLock)
             {
                 // List.Remove compares by reference here, since DocumentINFO does not override
                 // Equals, so only the same instance that was added is removed.
@@ -273,7 +273,7 @@ namespace IBM.ECM.EditClient.XML
             {
                 mDocumentINFOList = new List<DocumentINFO>();
             }
-            lock (mDocumentINFOList)
+            lock (_SingletonLock)
             {
                 mDocumentINFOList.Add(docInfo);
             }            
@@ -300,9 +300,7 @@ namespace IBM.ECM.EditClient.XML
                     {
                         editFolder = Path.GetTempPath();
                     }
-                    // The xml parameter is ignored here and the file is always written under the
-                    // fixed name.
-                    var xmlPath = Path.Combine(editFolder, XmlFileName);
+                    var xmlPath = Path.Combine(editFolder, xml);
                     var tempFile = Path.Combine(editFolder, Path.GetRandomFileName());
                     sLog.Debug("WriteXML - XML file is " + xmlPath);
                     sLog.Debug("WriteXML - temp file is " + tempFile);
